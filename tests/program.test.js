@@ -8,6 +8,7 @@ const path = require('node:path');
 const { spawn, spawnSync, execFileSync } = require('node:child_process');
 
 const build = path.resolve(__dirname, '../build');
+const xdo = (...a) => execFileSync('xdotool', a, { timeout: 30000 }).toString();
 
 function home(extra) {
   const dir = fs.mkdtempSync(path.join(os.tmpdir(), 'nsr-'));
@@ -29,7 +30,6 @@ test('--shot extracts the files, writes a PNG of the window and exits 0', () => 
 });
 
 test('F11 makes the window fill the screen without a frame, and F11 again brings the frame back', async () => {
-  const xdo = (...a) => execFileSync('xdotool', a, { timeout: 30000 }).toString();
   const size = id => xdo('getwindowgeometry', id).match(/Geometry: (\d+x\d+)/)[1];
   const frame = id => execFileSync('xprop', ['-id', id, '_NET_FRAME_EXTENTS']).toString();
   const settle = () => new Promise(r => setTimeout(r, 1500));
@@ -67,15 +67,17 @@ test('without WebView2 the real build logs the reason, opens Edge with the game 
   assert.ok(fs.readFileSync(path.join(h.dir, 'edge-args'), 'utf8').startsWith('--app=' + page + ' '));
 });
 
-test('without WebView2 and without Edge the real build shows an error box and exits 1 after OK', () => {
+test('without WebView2 and without Edge the real build shows an error box and exits 1 after OK', async () => {
   const app = spawn('mono', [path.join(build, 'real/NightShiftRacing.exe')], { env: home({ MONO_IOMAP: 'all' }).env, stdio: 'ignore' });
   const exited = new Promise(r => app.on('exit', r));
+  // A box that stays open after the click fails the test instead of hanging it.
+  const timer = setTimeout(() => app.kill(), 30000);
   try {
-    const ok = execFileSync('xdotool', ['search', '--sync', '--name', '^OK$'], { timeout: 30000 }).toString().split('\n')[0];
-    execFileSync('xdotool', ['mousemove', '--window', ok, '5', '5', 'click', '1']);
-    return exited.then(code => assert.strictEqual(code, 1));
-  } catch (e) {
+    const ok = xdo('search', '--sync', '--onlyvisible', '--name', '^OK$').split('\n')[0];
+    xdo('mousemove', '--window', ok, '5', '5', 'click', '1');
+    assert.strictEqual(await exited, 1);
+  } finally {
+    clearTimeout(timer);
     app.kill();
-    throw e;
   }
 });
