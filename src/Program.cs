@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -72,9 +73,10 @@ namespace NightShiftRacing
                 // A missing resource throws out of Main before any window exists, so the launcher
                 // stops with no fallback.
                 if (s == null) throw new Exception("missing embedded resource: " + resName);
-                // Only rewrite if size differs (keeps a running game's files intact).
-                if (File.Exists(dest) && new FileInfo(dest).Length == s.Length) return;
-                using (FileStream fs = File.Create(dest)) s.CopyTo(fs);
+                // Only rewrite if the content differs (keeps a running game's files intact).
+                MemoryStream ms = new MemoryStream(); s.CopyTo(ms); byte[] data = ms.ToArray();
+                if (File.Exists(dest) && File.ReadAllBytes(dest).SequenceEqual(data)) return;
+                File.WriteAllBytes(dest, data);
             }
         }
     }

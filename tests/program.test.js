@@ -18,12 +18,17 @@ function home(extra) {
 test('--shot extracts the files, writes a PNG of the window and exits 0', () => {
   const h = home();
   const png = path.join(h.dir, 'out.png');
+  // A stale page of the same length, as an earlier version may have left it, is replaced.
+  const page = fs.readFileSync(path.resolve(__dirname, '../src/game.html'));
+  const base = path.join(h.data, 'NightShiftRacing');
+  fs.mkdirSync(path.join(base, 'rt'), { recursive: true });
+  fs.writeFileSync(path.join(base, 'rt/game.html'), Buffer.alloc(page.length, 'x'));
   const run = spawnSync('mono', [path.join(build, 'stub/NightShiftRacing.exe'), '--shot', png], { env: h.env, timeout: 60000 });
   assert.strictEqual(run.status, 0, String(run.stderr));
   const head = fs.readFileSync(png);
   assert.strictEqual(head.toString('latin1', 1, 4), 'PNG');
   assert.deepStrictEqual([head.readUInt32BE(16), head.readUInt32BE(20)], [1280, 720]);
-  const base = path.join(h.data, 'NightShiftRacing');
+  assert.ok(fs.readFileSync(path.join(base, 'rt/game.html')).equals(page));
   assert.deepStrictEqual(fs.readdirSync(path.join(base, 'rt')).sort(),
     ['Microsoft.Web.WebView2.Core.dll', 'Microsoft.Web.WebView2.WinForms.dll', 'WebView2Loader.dll', 'game.html']);
   assert.ok(fs.statSync(path.join(base, 'webdata')).isDirectory());
