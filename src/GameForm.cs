@@ -63,7 +63,7 @@ namespace NightShiftRacing
                     // lacks this method; any failure falls through to the default loader search.
                     MethodInfo m = typeof(CoreWebView2Environment).GetMethod("SetLoaderDllFolderPath",
                         BindingFlags.Public | BindingFlags.Static);
-                    if (m != null) m.Invoke(null, new object[] { Program_rt() });
+                    if (m != null) m.Invoke(null, new object[] { RtDir() });
                 }
                 catch { }
 
@@ -110,7 +110,7 @@ namespace NightShiftRacing
         /// <summary>
         /// Must match RtDir in Program, where the loader DLL is extracted.
         /// </summary>
-        private static string Program_rt()
+        private static string RtDir()
         {
             string baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NightShiftRacing");
             return Path.Combine(baseDir, "rt");
@@ -142,7 +142,7 @@ namespace NightShiftRacing
         private void Fallback(Exception ex)
         {
             // Logging is best effort; a failure to write the log must not stop the Edge fallback.
-            try { File.WriteAllText(Path.Combine(Program_data(), "fallback.log"), ex.ToString()); } catch { }
+            try { File.WriteAllText(Path.Combine(BaseDir(), "fallback.log"), ex.ToString()); } catch { }
 
             string[] edges = {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"Microsoft\Edge\Application\msedge.exe"),
@@ -170,10 +170,9 @@ namespace NightShiftRacing
         /// <summary>
         /// Must match baseDir in Program, so the log lands beside rt and webdata.
         /// </summary>
-        private static string Program_data()
+        private static string BaseDir()
         {
-            string baseDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NightShiftRacing");
-            return baseDir;
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NightShiftRacing");
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
