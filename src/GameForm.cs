@@ -56,7 +56,7 @@ namespace NightShiftRacing
         {
             try
             {
-                // 1) Point WebView2Loader to the bundled copy FIRST (so a stale machine copy isn't used).
+                // Point WebView2Loader to the bundled copy FIRST (so a stale machine copy isn't used).
                 try
                 {
                     // Looked up by reflection so the code still runs against a Core assembly that
@@ -67,13 +67,13 @@ namespace NightShiftRacing
                 }
                 catch { }
 
-                // 2) Create the WebView2 environment with our own (writable) user-data folder.
+                // Create the WebView2 environment with our own (writable) user-data folder.
                 CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, dataDir, null);
                 // The control must use this environment before CoreWebView2 is touched; Settings
                 // below are null until this await completes.
                 await web.EnsureCoreWebView2Async(env);
 
-                // 3) Disable things a game shouldn't have: default context menu / dev tools etc.
+                // Disable things a game shouldn't have: default context menu / dev tools etc.
                 CoreWebView2Settings s = web.CoreWebView2.Settings;
                 s.AreDefaultContextMenusEnabled = false;
                 s.IsStatusBarEnabled = false;
