@@ -19,7 +19,7 @@ namespace NightShiftRacing
         private string htmlPath;
         private string dataDir;
         private string shotPath;
-        private System.Windows.Forms.Timer shotTimer;
+        private Timer shotTimer;
 
         public GameForm(string html, string data, string[] args)
         {
