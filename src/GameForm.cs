@@ -87,13 +87,13 @@ namespace NightShiftRacing
                 {
                     // Clicks the start button 1.8 s after navigation starts, which assumes the
                     // page has loaded by then; if the button is missing the script does nothing.
-                    Timer auto = new Timer(); auto.Interval = 1800;
-                    auto.Tick += async delegate
+                    Timer startTimer = new Timer(); startTimer.Interval = 1800;
+                    startTimer.Tick += async delegate
                     {
-                        auto.Stop();
+                        startTimer.Stop();
                         try { await web.CoreWebView2.ExecuteScriptAsync("var b=document.getElementById('startBtn'); if(b) b.click();"); } catch { }
                     };
-                    auto.Start();
+                    startTimer.Start();
                     // The capture fires 9 s after setup, about 7.2 s after the start click, giving
                     // the game time to render.
                     shotTimer = new Timer(); shotTimer.Interval = 9000;
@@ -152,12 +152,12 @@ namespace NightShiftRacing
             string uri = new Uri(htmlPath).AbsoluteUri;   // local file URL
             // Tries the install locations in order; the first that starts successfully ends this
             // process, and a failed start moves on to the next path.
-            foreach (string e in edges)
+            foreach (string edge in edges)
             {
-                if (!File.Exists(e)) continue;
+                if (!File.Exists(edge)) continue;
                 try
                 {
-                    Process.Start(e, "--app=" + uri + " --window-size=1366,768 --disable-features=Translate");
+                    Process.Start(edge, "--app=" + uri + " --window-size=1366,768 --disable-features=Translate");
                     Environment.Exit(0);
                 }
                 catch { }
